@@ -6,10 +6,11 @@ using System.Reflection;
 using System.Threading;
 using Xunit;
 
-// Each test works on a fresh copy of the install folder and starts the programs as their users do.
+// Each test works on a fresh copy of the install folder, in a folder whose name a URI escapes, and
+// starts the programs as their users do.
 public class InstallTests : IDisposable
 {
-    readonly string dir = Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid().ToString("N"));
+    readonly string dir = Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid().ToString("B"));
     string Lock => Path.Combine(dir, "serv.lock");
 
     public InstallTests()

@@ -148,7 +148,7 @@ namespace qInetSupervisorService
                     string subArgsName = args.Name.Substring(0, args.Name.IndexOf(','));
                     foreach (Tuple<string, Assembly> binary in Binaries)
                     {
-                        if (binary.Item1.StartsWith(subArgsName))
+                        if (binary.Item1.StartsWith(subArgsName + ","))
                         {
                             return binary.Item2;
                         }
@@ -212,10 +212,10 @@ namespace qInetSupervisorService
 
         private static string GetExecutingDirectoryName()
         {
-            // CodeBase is a file URI; AbsolutePath turns it into a path whose directory is the
-            // install folder.
+            // CodeBase is a file URI; LocalPath turns it into an unescaped path whose directory is
+            // the install folder.
             Uri uri = new Uri(Assembly.GetEntryAssembly().GetName().CodeBase);
-            return new FileInfo(uri.AbsolutePath).Directory.FullName;
+            return new FileInfo(uri.LocalPath).Directory.FullName;
         }
 
         private void StartTmr_Elapsed(object sender, ElapsedEventArgs args)

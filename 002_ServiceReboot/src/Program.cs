@@ -109,7 +109,7 @@ namespace ServiceReboot
             get
             {
                 Uri uriPath = new Uri(Assembly.GetEntryAssembly().GetName().CodeBase);
-                FileInfo info = new FileInfo(uriPath.AbsolutePath);
+                FileInfo info = new FileInfo(uriPath.LocalPath);
                 return info.Directory.FullName;
             }
         }
@@ -245,12 +245,17 @@ namespace ServiceReboot
                         ServiceController sc = new ServiceController(serviceName);
                         TimeSpan fsTimeout = TimeSpan.FromMilliseconds(timeout);
                         sc.Stop();
-                        sc.WaitForStatus(ServiceControllerStatus.Stopped, fsTimeout);
+                        try
+                        {
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, fsTimeout);
+                        }
+                        catch (System.ServiceProcess.TimeoutException) { }
                         if (delay > 0)
                         {
                             WriteLog("Delaying");
                             System.Threading.Thread.Sleep(delay);
                         }
+                        sc.Refresh();
                         stopped = sc.Status == ServiceControllerStatus.Stopped;
                     }
 
@@ -326,6 +331,7 @@ namespace ServiceReboot
                                 catch (Exception ex)
                                 {
                                     WriteLog("Error1: " + ex.Message);
+                                    cleanUpdate = false;
                                 }
                             }
                         }
@@ -346,11 +352,15 @@ namespace ServiceReboot
                         }
 
                         DirectoryInfo d = new DirectoryInfo(installedDir);
-                        foreach (FileSystemInfo item in d.GetFileSystemInfos())
+                        foreach (FileSystemInfo item in d.GetFileSystemInfos("*", SearchOption.AllDirectories))
                         {
                             if (item is FileInfo && (item as FileInfo).Extension == ".remove")
                             {
-                                (item as FileInfo).Delete();
+                                try
+                                {
+                                    (item as FileInfo).Delete();
+                                }
+                                catch { }
                             }
                         }
                         WriteLog("Cleaned temp directory");
