@@ -328,18 +328,18 @@ namespace qInetSupervisorService
                                 Byte[] hash = new Byte[fileContent[iterate++]];
                                 Array.Copy(fileContent, iterate, hash, 0, hash.Length);
                                 Byte[] finalData;
-                                using (HMACSHA256 test = new HMACSHA256(key))
+                                using (HMACSHA256 hmac = new HMACSHA256(key))
                                 {
-                                    Byte[] hashbd_out = test.ComputeHash(dataBlock);
+                                    Byte[] computedHash = hmac.ComputeHash(dataBlock);
                                     // A length mismatch or any differing byte stops start-up
                                     // before anything is decrypted or loaded.
-                                    if (hashbd_out.Length != hash.Length)
+                                    if (computedHash.Length != hash.Length)
                                     {
                                         throw new Exception("failed hash length");
                                     }
-                                    for (int i = 0; i < hashbd_out.Length; ++i)
+                                    for (int i = 0; i < computedHash.Length; ++i)
                                     {
-                                        if (hashbd_out[i] != hash[i])
+                                        if (computedHash[i] != hash[i])
                                         {
                                             throw new Exception("failed hash");
                                         }
@@ -347,19 +347,19 @@ namespace qInetSupervisorService
                                 }
 
                                 {
-                                    using (Aes AesBDD = Aes.Create())
+                                    using (Aes aes = Aes.Create())
                                     {
-                                        AesBDD.Key = key;
-                                        AesBDD.IV = iv;
-                                        AesBDD.Mode = CipherMode.CBC;
-                                        AesBDD.Padding = PaddingMode.PKCS7;
+                                        aes.Key = key;
+                                        aes.IV = iv;
+                                        aes.Mode = CipherMode.CBC;
+                                        aes.Padding = PaddingMode.PKCS7;
                                         using (var ms = new MemoryStream())
                                         {
                                             // Only the ciphertext span from dataStart is
                                             // decrypted; closing the CryptoStream flushes the
                                             // final block and strips the PKCS7 padding before ms
                                             // is read.
-                                            using (var cs = new CryptoStream(ms, AesBDD.CreateDecryptor(),
+                                            using (var cs = new CryptoStream(ms, aes.CreateDecryptor(),
                                                 CryptoStreamMode.Write))
                                             {
                                                 cs.Write(fileContent, dataStart, dataLength);
