@@ -371,7 +371,7 @@ namespace ServiceReboot
                     if (Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         string pidFileLoc = Path.Combine(installedDir, "serv.lock");
-                        string parms = string.Format("-c \"mono-service -l:{0} -d:{1} {2}\"", pidFileLoc, Path.Combine(installedDir), Path.Combine(installedDir, "qInetSupervisorService.exe"));
+                        string parms = string.Format("-c \"mono-service -l:{0} -d:{1} {2}\"", pidFileLoc, installedDir, Path.Combine(installedDir, "qInetSupervisorService.exe"));
                         WriteLog(parms);
                         System.Diagnostics.ProcessStartInfo bash = new System.Diagnostics.ProcessStartInfo() { FileName = "/bin/bash" };
                         bash.Arguments = parms;

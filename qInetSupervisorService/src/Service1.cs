@@ -197,7 +197,7 @@ namespace qInetSupervisorService
                 {
                     // The file name carries the date as yy-MM-dd, so each day gets a new file and
                     // later writes on the same day are appended.
-                    path = @path + "InetSupervisorService_" + DateTime.Now.ToString("yy-MM-dd") + ".txt";
+                    path = path + "InetSupervisorService_" + DateTime.Now.ToString("yy-MM-dd") + ".txt";
                     using (StreamWriter writer = new StreamWriter(path, true, ASCIIEncoding.ASCII))
                     {
                         // The line break comes before each entry, so a new file starts with an
